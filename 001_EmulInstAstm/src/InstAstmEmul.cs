@@ -295,6 +295,7 @@ namespace EmulInstAstm
 			this.btn_SocketDisconnect.TabIndex = 6;
 			this.btn_SocketDisconnect.Text = "Disconnect";
 			this.btn_SocketDisconnect.UseVisualStyleBackColor = true;
+			this.btn_SocketDisconnect.Click += new System.EventHandler(this.btn_SocketDisconnect_Click);
 
 			this.lbl_SocketStatus.AutoSize = true;
 			this.lbl_SocketStatus.Location = new System.Drawing.Point(15, 30);
@@ -878,9 +879,14 @@ namespace EmulInstAstm
 			m_clientSerial.Connect(sparams);
 		}
 		
+		private void btn_SocketDisconnect_Click(object sender, EventArgs e)
+		{
+			this.m_ClientSocket?.Disconnect();
+		}
+
 		private void btn_SerialDisconnect_Click(object sender, EventArgs e)
 		{
-
+			m_clientSerial.Disconnect();
 		}
 
 		/// <summary>
@@ -977,6 +983,7 @@ namespace EmulInstAstm
 				this.gb_AstmParams.Visible = true;
 				this.btn_Disconnect.Enabled = true;
 				this.btn_Connect.Enabled = false;
+				this.btn_Start.Enabled = true;
 				this.lbl_ComErrors.Visible = false;
 				this.gb_SerialData.Text = serial_Connected;
 				// The serial type is set only once the port is open.

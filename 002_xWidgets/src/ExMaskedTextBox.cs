@@ -191,17 +191,17 @@ namespace xWidgets
 
         public static DateTime ToDateTime(this ExMaskedTextBox mtb, DateTimeFormatInfo formatInfo_)
         {
-            return mtb.ToDateTime(formatInfo_);
+            return DateTime.Parse(mtb.Text, formatInfo_);
         }
 
         public static DateTime ToDate(this ExMaskedTextBox mtb, DateTimeFormatInfo formatInfo_)
         {
-            return mtb.ToDate(formatInfo_);
+            return mtb.ToDateTime(formatInfo_).Date;
         }
 
         public static DateTime ToTime(this ExMaskedTextBox mtb, DateTimeFormatInfo formatInfo_)
         {
-            return mtb.ToTime(formatInfo_);
+            return DateTime.MinValue + mtb.ToDateTime(formatInfo_).TimeOfDay;
         }
 
         /// <summary>

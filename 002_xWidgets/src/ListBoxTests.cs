@@ -15,10 +15,11 @@ namespace xWidgets
         }
 
         /// <summary>
-        /// Accepts a list but does not bind it to the control.
+        /// Binds the list to the control, which shows each item's text.
         /// </summary>
         public void SetDataSource(List<object> ds)
         {
+            DataSource = ds;
         }
 
     }

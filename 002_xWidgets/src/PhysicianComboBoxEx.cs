@@ -1,0 +1,10 @@
+using System.ComponentModel;
+
+namespace xWidgets
+{
+    [ToolboxItem(true)]
+    [System.ComponentModel.Description("Physician ComboBoxEx")]
+    public class PhysicianComboBoxEx : LocationComboBoxEx
+    {
+    }
+}

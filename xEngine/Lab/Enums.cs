@@ -1,0 +1,10 @@
+namespace xLab.Enums
+{
+    /// <summary>
+    /// Preset entries of a bound list; their ids are below 1.
+    /// </summary>
+    public enum eBsAdditions
+    {
+        eBS_INVALID = -1
+    }
+}
