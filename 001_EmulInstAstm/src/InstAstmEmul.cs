@@ -954,7 +954,8 @@ namespace EmulInstAstm
 		#endregion Raw Handler Funcs
 		private void ClearGbErrors(GroupBox gb_)
 		{
-			foreach(Control control in gb_.Controls)
+			// A copy, since Mono's ErrorProvider adds a control to the group for each control it marks.
+			foreach(Control control in gb_.Controls.Cast<Control>().ToList())
 			{
 				if (control.GetType() == typeof(Label))
 					continue;
@@ -1145,6 +1146,7 @@ namespace EmulInstAstm
 			this.InvokeIfRequired(code =>
 			{
 				lbl_SocketStatus.Text = "Data Received";
+				writeDataToRTB(pb, "R");
 			});
 
 			// ASTM traffic goes to the link layer, and anything else is parsed as HL7.
