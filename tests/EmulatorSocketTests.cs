@@ -12,8 +12,8 @@ namespace Tests
         [Fact]
         public void ConnectMarksEmptyFieldsThenConnectsByIpAndByNameAndDisconnects()
         {
-            using (var peer = new LisPeer())
             using (var emu = new Emulator())
+            using (var peer = new LisPeer())
             {
                 emu.Check("rb_ClientSocket");
                 emu.Click("btn_SocketConnect");
@@ -50,8 +50,8 @@ namespace Tests
         [Fact]
         public void StartMarksEachEmptyField()
         {
-            using (var peer = new LisPeer())
             using (var emu = new Emulator())
+            using (var peer = new LisPeer())
             {
                 emu.ConnectSocket(peer);
                 emu.Click("btn_Start");
@@ -68,8 +68,8 @@ namespace Tests
         [InlineData("P", "P|1|S100\r", "P|1|S101\r", "P|1|S102\r")]
         public void ResultsOnlyStampsEachIdInTurnThenShowsDone(string segment, params string[] stamped)
         {
-            using (var peer = new LisPeer())
             using (var emu = new Emulator())
+            using (var peer = new LisPeer())
             {
                 emu.ConnectSocket(peer);
                 emu.Browse("btn_ResultBrowse", Emulator.Sample("result.txt"));
@@ -93,8 +93,8 @@ namespace Tests
         [InlineData("rb_QueryThenResult", "Q|1|^A1|", "O|1|A1|", "Q|1|^A2|", "O|1|A2|")]
         public void QueriesCarryEachIdAndWaitForTheHostsReply(string mode, params string[] expected)
         {
-            using (var peer = new LisPeer())
             using (var emu = new Emulator())
+            using (var peer = new LisPeer())
             {
                 peer.Reply = text => text.StartsWith("H|\\^&|||Analyser^1|||||||P|1\rQ")
                     ? "\x05" + Ui.Frame(1, "H|\\^&\r") + Ui.Frame(2, "P|1\r") + Ui.Frame(3, "O|1|" + text.Split('^')[3].Split('|')[0] + "\r") + Ui.Frame(4, "L|1|N\r") + "\x04"
@@ -115,8 +115,8 @@ namespace Tests
         [Fact]
         public void RawStatusPlusSendsTheResultTextUnframedWithTheId()
         {
-            using (var peer = new LisPeer())
             using (var emu = new Emulator())
+            using (var peer = new LisPeer())
             {
                 emu.ConnectSocket(peer);
                 emu.Check("rb_Raw");
@@ -133,8 +133,8 @@ namespace Tests
         [Fact]
         public void Hl7RepliesAreParsedWithOrWithoutAnMsaSegment()
         {
-            using (var peer = new LisPeer())
             using (var emu = new Emulator())
+            using (var peer = new LisPeer())
             {
                 emu.Check("radioButton2");
                 emu.ConnectSocket(peer);

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.IO.Ports;
 using System.Threading;
 using xEngine.Framework;
@@ -92,6 +93,8 @@ namespace xEngine.Connector.ClientSerial
                 try
                 {
                     int length = m_port.Read(buffer, 0, buffer.Length);
+                    if (length == 0)
+                        throw new IOException("The serial line was hung up");
                     byte[] data = new byte[length];
                     Array.Copy(buffer, data, length);
                     m_callback.OnDataReceived(data, length);
