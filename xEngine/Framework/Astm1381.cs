@@ -50,7 +50,7 @@ namespace xEngine.Framework
     /// </summary>
     public class xAstm1381Impl
     {
-        public const int MaxFrameText = 240;
+        private const int MaxFrameText = 240;
         private const int ReplyTimeout = 15000;
         private const int EnqRetryWait = 10000;
         private const int MaxFrameFailures = 6;
@@ -236,12 +236,7 @@ namespace xEngine.Framework
             bool good = n >= 7 && f[n - 2] == (byte)eAstmControlChar.CR
                 && (f[n - 5] == (byte)eAstmControlChar.ETX || f[n - 5] == (byte)eAstmControlChar.ETB);
             if (good)
-            {
-                int sum = 0;
-                for (int i = 1; i <= n - 5; i++)
-                    sum += f[i];
-                good = xAstmStorage.Latin1.GetString(f, n - 4, 2) == (sum % 256).ToString("X2");
-            }
+                good = xAstmStorage.Latin1.GetString(f, n - 4, 2) == Checksum(f, 1, n - 5);
             int frameNo = good ? f[1] - '0' : -1;
             if (good && frameNo == m_expectedFrameNo)
             {
@@ -285,16 +280,24 @@ namespace xEngine.Framework
                     string body = frameNo + rest.Substring(0, last ? rest.Length : MaxFrameText)
                         + (char)(last ? eAstmControlChar.ETX : eAstmControlChar.ETB);
                     byte[] bytes = xAstmStorage.Latin1.GetBytes(body);
-                    int sum = 0;
-                    foreach (byte b in bytes)
-                        sum += b;
-                    byte[] frame = xAstmStorage.Latin1.GetBytes((char)eAstmControlChar.STX + body + (sum % 256).ToString("X2") + "\r\n");
+                    byte[] frame = xAstmStorage.Latin1.GetBytes((char)eAstmControlChar.STX + body + Checksum(bytes, 0, bytes.Length) + "\r\n");
                     frames.Add(new PacketBuffer(frame, false));
                     rest = last ? "" : rest.Substring(MaxFrameText);
                     frameNo = (frameNo + 1) % 8;
                 }
             }
             return frames;
+        }
+
+        /// <summary>
+        /// The sum of the bytes from the frame number through ETX or ETB, modulo 256, as two hex digits.
+        /// </summary>
+        private static string Checksum(byte[] data, int offset, int count)
+        {
+            int sum = 0;
+            for (int i = offset; i < offset + count; i++)
+                sum += data[i];
+            return (sum % 256).ToString("X2");
         }
 
         private void Send(eAstmControlChar val)

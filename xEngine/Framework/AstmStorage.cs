@@ -170,15 +170,25 @@ namespace xEngine.Framework
         }
     }
 
-    public class xAstmRepeats
+    /// <summary>
+    /// One field of a record, read and written in place.
+    /// </summary>
+    public abstract class xAstmFieldRef
     {
-        private readonly xAstmRecord m_record;
-        private readonly int m_fieldNo;
+        protected readonly xAstmRecord m_record;
+        protected readonly int m_fieldNo;
 
-        internal xAstmRepeats(xAstmRecord record, int fieldNo)
+        internal xAstmFieldRef(xAstmRecord record, int fieldNo)
         {
             m_record = record;
             m_fieldNo = fieldNo;
+        }
+    }
+
+    public class xAstmRepeats : xAstmFieldRef
+    {
+        internal xAstmRepeats(xAstmRecord record, int fieldNo) : base(record, fieldNo)
+        {
         }
 
         public string this[int index]
@@ -188,15 +198,10 @@ namespace xEngine.Framework
         }
     }
 
-    public class xAstmRangeId
+    public class xAstmRangeId : xAstmFieldRef
     {
-        private readonly xAstmRecord m_record;
-        private readonly int m_fieldNo;
-
-        internal xAstmRangeId(xAstmRecord record, int fieldNo)
+        internal xAstmRangeId(xAstmRecord record, int fieldNo) : base(record, fieldNo)
         {
-            m_record = record;
-            m_fieldNo = fieldNo;
         }
 
         public string c02_SpecimenId
