@@ -88,11 +88,11 @@ namespace Tests
         public void WaitText(string name, string text, int ms = 10000) => Ui.WaitFor(() => Find<Control>(name).Text == text, ms);
 
         /// <summary>
-        /// Clicks Browse and picks the file in the open dialog.
+        /// Clicks Browse, picks the file in the open dialog and waits for the click handler to end.
         /// </summary>
         public void Browse(string button, string file)
         {
-            Ui.Run(() => Form.BeginInvoke(new Action(() => Find<Button>(button).PerformClick())));
+            IAsyncResult click = Ui.Run(() => Form.BeginInvoke(new Action(() => Find<Button>(button).PerformClick())));
             Form dialog = null;
             Ui.WaitFor(() => (dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != Form)) != null);
             Ui.Run(() =>
@@ -101,7 +101,7 @@ namespace Tests
                 dialog.Controls.OfType<ComboBox>().First(c => c.Top == top).Text = file;
                 dialog.Controls.OfType<Button>().First(b => b.Text == "Open").PerformClick();
             });
-            Ui.WaitFor(() => !Application.OpenForms.Cast<Form>().Contains(dialog));
+            Assert.True(click.AsyncWaitHandle.WaitOne(10000), "the Browse handler did not return");
         }
 
         public void ConnectSocket(LisPeer peer, string host = "127.0.0.1")
