@@ -66,7 +66,7 @@ namespace Tests
         [Theory]
         [InlineData("O", "O|1|S100|", "O|1|S101|", "O|1|S102|")]
         [InlineData("P", "P|1|S100\r", "P|1|S101\r", "P|1|S102\r")]
-        public void ResultsOnlyStampsEachIdInTurnThenShowsDone(string segment, params string[] stamped)
+        public void ResultsOnlyStampsEachIdInTurnThenShowsDoneAndStartsAgainAtTheStartId(string segment, params string[] stamped)
         {
             using (var emu = new Emulator())
             using (var peer = new LisPeer())
@@ -85,6 +85,15 @@ namespace Tests
                 Assert.Contains("[TX]:<E>", log);
                 Assert.Contains("[RX]:<F>", log);
                 Assert.Contains("[TX]:<B>1H|\\^&", log);
+
+                emu.Start("rb_ResultsOnly", "T1", "T2", segment);
+                peer.Take(5);
+                emu.WaitText("tb_CurrentOrderId", "Done", 20000);
+                Thread.Sleep(300);
+                messages = peer.Take(5);
+                Assert.Equal(5, messages.Length);
+                Assert.Contains("|T1", messages[3]);
+                Assert.Contains("|T2", messages[4]);
             }
         }
 

@@ -88,7 +88,8 @@ namespace Tests
         public void WaitText(string name, string text, int ms = 10000) => Ui.WaitFor(() => Find<Control>(name).Text == text, ms);
 
         /// <summary>
-        /// Clicks Browse, picks the file in the open dialog and waits for the click handler to end.
+        /// Clicks Browse, picks the file in the open dialog and waits for the click handler to end;
+        /// where it does not end within 5 s, closes what is open and fails with its text.
         /// </summary>
         public void Browse(string button, string file)
         {
@@ -99,9 +100,19 @@ namespace Tests
             {
                 int top = dialog.Controls.OfType<Label>().First(l => l.Text == "File name:").Top;
                 dialog.Controls.OfType<ComboBox>().First(c => c.Top == top).Text = file;
-                dialog.Controls.OfType<Button>().First(b => b.Text == "Open").PerformClick();
+                Form.BeginInvoke(new Action(() => dialog.Controls.OfType<Button>().First(b => b.Text == "Open").PerformClick()));
             });
-            Assert.True(click.AsyncWaitHandle.WaitOne(10000), "the Browse handler did not return");
+            if (click.AsyncWaitHandle.WaitOne(5000))
+                return;
+            string shown = Ui.Run(() =>
+            {
+                Form[] open = Application.OpenForms.Cast<Form>().Where(f => f != Form).Reverse().ToArray();
+                string texts = string.Join(" | ", open.SelectMany(f => new[] { f.Text }.Concat(f.Controls.Cast<Control>().Select(c => c.Text))).Where(t => t != ""));
+                foreach (Form f in open)
+                    f.Close();
+                return texts;
+            });
+            Assert.Fail("the open dialog did not take " + file + "; shown: " + shown);
         }
 
         public void ConnectSocket(LisPeer peer, string host = "127.0.0.1")

@@ -1295,8 +1295,10 @@ namespace EmulInstAstm
 			rtb_Output.Clear();
 
 			m_outputState = eOutState.None;
-			// Start only sets the delay and raises the flag, because the worker thread already
-			// runs. The delay doubles as the polling interval.
+			// Start clears the last id, so the run begins at the start id, sets the delay and
+			// raises the flag, because the worker thread already runs. The delay doubles as the
+			// polling interval.
+			m_LastOrderId = String.Empty;
 			waitTime = ntb_Delay.Value.Value;
 			m_ThreadRun = true;
 		}
@@ -1428,7 +1430,7 @@ namespace EmulInstAstm
 		#endregion IProvideLoggerContext
 
 		/// <summary>
-		/// The first call returns the start id unchanged, and later calls increment it. The stop
+		/// The first call after Start returns the start id unchanged, and later calls increment it. The stop
 		/// test is exact string equality with the end id text and runs before incrementing, so the
 		/// end id itself is still sent.
 		/// </summary>
@@ -1497,12 +1499,13 @@ namespace EmulInstAstm
 
 				switch (m_outputState)
 				{
-					// An empty id means the range is finished. The state stays None, so every
-					// later pass reports Done again.
+					// An empty id means the range is finished. The flag drops, so nothing more is
+					// sent until the next Start.
 					case eOutState.None:
 						string id = GetNexeOrderId();
 						if (string.IsNullOrWhiteSpace(id))
 						{
+							m_ThreadRun = false;
 							this.InvokeIfRequired(code => { tb_CurrentOrderId.Text = "Done"; });
 							break;
 						}
