@@ -89,7 +89,7 @@ namespace Tests
 
         /// <summary>
         /// Clicks Browse, picks the file in the open dialog and waits for the click handler to end;
-        /// where it does not end within 5 s, closes what is open and fails with its text.
+        /// where a further box opens first, or it does not end within 5 s, closes what is open and fails with its text.
         /// </summary>
         public void Browse(string button, string file)
         {
@@ -102,7 +102,10 @@ namespace Tests
                 dialog.Controls.OfType<ComboBox>().First(c => c.Top == top).Text = file;
                 Form.BeginInvoke(new Action(() => dialog.Controls.OfType<Button>().First(b => b.Text == "Open").PerformClick()));
             });
-            if (click.AsyncWaitHandle.WaitOne(5000))
+            DateTime end = DateTime.Now.AddSeconds(5);
+            while (!click.IsCompleted && DateTime.Now < end && Ui.Run(() => Application.OpenForms.Count < 3))
+                Thread.Sleep(50);
+            if (click.IsCompleted)
                 return;
             string shown = Ui.Run(() =>
             {
