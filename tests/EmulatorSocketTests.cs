@@ -31,19 +31,32 @@ namespace Tests
         }
 
         [Fact]
-        public void ConnectToAPortWhereNothingListensShowsTheErrorName()
+        public void SocketErrorsShowTheirNameAndThenARunIsOnlyLoggedAndEndsDone()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
             using (var emu = new Emulator())
+            using (var peer = new LisPeer())
             {
                 emu.Check("rb_ClientSocket");
                 emu["tb_URL"] = "127.0.0.1";
                 emu["tb_Port"] = port.ToString();
                 emu.Click("btn_SocketConnect");
                 emu.WaitText("lbl_SocketStatus", "ConnectFailed", 30000);
+
+                emu.ConnectSocket(peer);
+                peer.Reset();
+                emu.WaitText("lbl_SocketStatus", "ReadFailed");
+                emu.Browse("btn_ResultBrowse", Emulator.Sample("result.txt"));
+                emu.Start("rb_ResultsOnly", "S1", "S1");
+                emu.WaitText("tb_CurrentOrderId", "Done");
+                Assert.EndsWith("[TX]:<E>\n", emu["rtb_Output"]);
+                emu.Check("rb_Raw");
+                emu["tb_CurrentOrderId"] = "";
+                emu.Start("rb_ResultsOnly", "S2", "S2");
+                emu.WaitText("tb_CurrentOrderId", "Done");
             }
         }
 
@@ -86,14 +99,15 @@ namespace Tests
                 Assert.Contains("[RX]:<F>", log);
                 Assert.Contains("[TX]:<B>1H|\\^&", log);
 
-                emu.Start("rb_ResultsOnly", "T1", "T2", segment);
-                peer.Take(5);
+                emu.Start("rb_ResultsOnly", "T08", "T10", segment);
+                peer.Take(6);
                 emu.WaitText("tb_CurrentOrderId", "Done", 20000);
                 Thread.Sleep(300);
-                messages = peer.Take(5);
-                Assert.Equal(5, messages.Length);
-                Assert.Contains("|T1", messages[3]);
-                Assert.Contains("|T2", messages[4]);
+                messages = peer.Take(6);
+                Assert.Equal(6, messages.Length);
+                Assert.Contains("|T08", messages[3]);
+                Assert.Contains("|T09", messages[4]);
+                Assert.Contains("|T10", messages[5]);
             }
         }
 
@@ -129,7 +143,7 @@ namespace Tests
             {
                 emu.ConnectSocket(peer);
                 emu.Check("rb_Raw");
-                Ui.Run(() => emu.Find<ComboBox>("cb_RawHandler").SelectedItem = "Status Plus");
+                Assert.Equal("Status Plus", emu["cb_RawHandler"]);
                 emu.Browse("btn_ResultBrowse", Emulator.Sample("status.txt"));
                 emu.Start("rb_ResultsOnly", "S000001", "S000001");
                 emu.WaitText("tb_CurrentOrderId", "Done", 20000);

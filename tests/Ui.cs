@@ -205,6 +205,12 @@ namespace Tests
 
         public void Send(string data) => m_socket.Send(Encoding.ASCII.GetBytes(data));
 
+        public void Reset()
+        {
+            m_socket.LingerState = new LingerOption(true, 0);
+            m_socket.Close();
+        }
+
         public string[] Take(int count)
         {
             Ui.WaitFor(() => { lock (this) return Messages.Count >= count; }, 20000);

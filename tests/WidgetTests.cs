@@ -132,6 +132,9 @@ namespace Tests
                 Assert.Equal(3, box.Filter());
                 box.Set(3);
                 Assert.Equal(3, box.GetSelected());
+                box.SetOptions(new ExCb { DisplayMember = "Name", ValueMember = "Id", Bs = (BindingSource)box.DataSource });
+                box.Set(null);
+                Assert.Equal(-1, box.SelectedIndex);
             });
         }
 

@@ -801,6 +801,7 @@ namespace EmulInstAstm
 			{
 				cb_RawHandler.Items.Add(kvp.Key);
 			}
+			cb_RawHandler.SelectedIndex = 0;
 
 			m_output = ThreadProcImpl.CreateThread(outPutData);
 		}
@@ -844,7 +845,9 @@ namespace EmulInstAstm
 			if (hasErrors)
 				return;
 
-			// Set before connecting so that link-layer writes go to the socket.
+			// A connection already open is closed first. The type is set before connecting so that
+			// link-layer writes go to the socket.
+			this.m_ClientSocket?.Disconnect();
 			m_ConnecorType = eConnectorType.Socket;
 			this.m_ClientSocket = new ClientSocket(this, m_log);
 			this.m_ClientParms["host_name"] = this.tb_URL.Text;
@@ -947,7 +950,7 @@ namespace EmulInstAstm
 			if (rb_ClientSerial.Checked)
 				m_clientSerial.AsyncWrite(Guid.NewGuid(), data);
 			else
-				m_ClientSocket.AsyncWrite(Guid.NewGuid(), data);
+				m_ClientSocket?.AsyncWrite(Guid.NewGuid(), data);
 			return result;
 		}
 
@@ -1102,7 +1105,9 @@ namespace EmulInstAstm
 			this.InvokeIfRequired(code =>
 			{
 				this.lbl_SocketStatus.Text = error.ToString();
-				// Dropping the client makes the next Connect click build a fresh one.
+				// Dropping the client makes the next Connect click build a fresh one, and until then
+				// link-layer writes are only logged.
+				m_ConnecorType = eConnectorType.None;
 				m_ClientSocket = null;
 				this.btn_SocketDisconnect.Enabled = false;
 				m_connected = false;
@@ -1133,6 +1138,7 @@ namespace EmulInstAstm
 		{
 			this.InvokeIfRequired(code =>
 			{
+				m_ConnecorType = eConnectorType.None;
 				this.m_ClientSocket = null;
 				lbl_SocketStatus.Text = "Closed";
 				m_connected = false;
@@ -1452,8 +1458,9 @@ namespace EmulInstAstm
 
 		/// <summary>
 		/// Letters are kept and moved in front of the digits, other characters are dropped, and the
-		/// digits are parsed as one int. "AB0099" gives "AB100" and "A12B3" gives "AB124". It
-		/// throws when there are no digits or they exceed int range.
+		/// digits are parsed as one int and keep their width with leading zeros. "AB0099" gives
+		/// "AB0100" and "A12B3" gives "AB124". It throws when there are no digits or they exceed int
+		/// range.
 		/// </summary>
 		private string IncrementOrderId(string str)
 		{
@@ -1462,7 +1469,7 @@ namespace EmulInstAstm
 
 			if (!int.TryParse(strDigits, out var i)) throw new Exception();
 
-			return strChars + (++i).ToString();
+			return strChars + (++i).ToString().PadLeft(strDigits.Length, '0');
 		}
 
 		#region Thread Procs

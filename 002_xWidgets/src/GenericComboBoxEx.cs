@@ -6,6 +6,7 @@ using System.ComponentModel;
 using System.Data;
 using System.Drawing;
 using System.Drawing.Design;
+using System.Globalization;
 using System.Linq;
 using System.Windows.Forms;
 using DevComponents.DotNetBar.Controls;
@@ -120,7 +121,7 @@ namespace xWidgets
                 case TypeCode.Int64:
                 case TypeCode.Double:
                 case TypeCode.Decimal:
-                    sFilter = string.Format("{0} = {1}", ColumnName_, item);
+                    sFilter = string.Format(CultureInfo.InvariantCulture, "{0} = {1}", ColumnName_, item);
                     break;
                 case TypeCode.String:
                     // Quotes are doubled to keep the value inside the string literal; LIKE appends

@@ -232,6 +232,6 @@ namespace xWidgets
 
         public BindingSource Bs { get; set; }
 
-        public List<int> Opts { get; set; }
+        public List<int> Opts { get; set; } = new List<int>();
     }
 }
