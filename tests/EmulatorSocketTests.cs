@@ -159,7 +159,7 @@ namespace Tests
             using (var emu = new Emulator())
             using (var peer = new LisPeer())
             {
-                emu.Check("radioButton2");
+                emu.Check("rb_HL7");
                 emu.ConnectSocket(peer);
                 foreach (string reply in new[] { "\vMSH|^~\\&|LIS||EMU||20261214||ACK|1|P|2.5\rMSA|AE|1\r\x1c\r", "\x06" })
                 {

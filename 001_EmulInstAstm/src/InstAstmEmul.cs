@@ -33,7 +33,7 @@ namespace EmulInstAstm
 		}
 
 		private Logger m_log;
-		eConnectorType m_ConnecorType = eConnectorType.None;
+		eConnectorType m_ConnectorType = eConnectorType.None;
 		Dictionary<string, Func<object>> m_RawFuncs = new Dictionary<string, Func<object>>();
 
 		xAstm1381Impl m_AstmImpl = new xAstm1381Impl();
@@ -149,7 +149,7 @@ namespace EmulInstAstm
 		private numericTextBox ntb_SidField;
 		private ComboBox cb_SidSegment;
 		private GroupBox groupBox2;
-		private RadioButton radioButton2;
+		private RadioButton rb_HL7;
 		private RadioButton rb_ASTM;
 		private TextBox tb_CurrentOrderId;
 		private Label label17;
@@ -226,7 +226,7 @@ namespace EmulInstAstm
 			this.ntb_Delay = new xWidgets.numericTextBox();
 			this.groupBox2 = new System.Windows.Forms.GroupBox();
 			this.rb_ASTM = new System.Windows.Forms.RadioButton();
-			this.radioButton2 = new System.Windows.Forms.RadioButton();
+			this.rb_HL7 = new System.Windows.Forms.RadioButton();
 			this.label17 = new System.Windows.Forms.Label();
 			this.tb_CurrentOrderId = new System.Windows.Forms.TextBox();
 			this.rb_Raw = new System.Windows.Forms.RadioButton();
@@ -646,7 +646,7 @@ namespace EmulInstAstm
 
 			this.groupBox2.Controls.Add(this.cb_RawHandler);
 			this.groupBox2.Controls.Add(this.rb_Raw);
-			this.groupBox2.Controls.Add(this.radioButton2);
+			this.groupBox2.Controls.Add(this.rb_HL7);
 			this.groupBox2.Controls.Add(this.rb_ASTM);
 			this.groupBox2.Location = new System.Drawing.Point(31, 81);
 			this.groupBox2.Name = "groupBox2";
@@ -665,13 +665,13 @@ namespace EmulInstAstm
 			this.rb_ASTM.Text = "ASTM";
 			this.rb_ASTM.UseVisualStyleBackColor = true;
 
-			this.radioButton2.AutoSize = true;
-			this.radioButton2.Location = new System.Drawing.Point(99, 33);
-			this.radioButton2.Name = "radioButton2";
-			this.radioButton2.Size = new System.Drawing.Size(45, 17);
-			this.radioButton2.TabIndex = 1;
-			this.radioButton2.Text = "HL7";
-			this.radioButton2.UseVisualStyleBackColor = true;
+			this.rb_HL7.AutoSize = true;
+			this.rb_HL7.Location = new System.Drawing.Point(99, 33);
+			this.rb_HL7.Name = "rb_HL7";
+			this.rb_HL7.Size = new System.Drawing.Size(45, 17);
+			this.rb_HL7.TabIndex = 1;
+			this.rb_HL7.Text = "HL7";
+			this.rb_HL7.UseVisualStyleBackColor = true;
 
 			this.label17.AutoSize = true;
 			this.label17.Location = new System.Drawing.Point(32, 245);
@@ -848,7 +848,7 @@ namespace EmulInstAstm
 			// A connection already open is closed first. The type is set before connecting so that
 			// link-layer writes go to the socket.
 			this.m_ClientSocket?.Disconnect();
-			m_ConnecorType = eConnectorType.Socket;
+			m_ConnectorType = eConnectorType.Socket;
 			this.m_ClientSocket = new ClientSocket(this, m_log);
 			this.m_ClientParms["host_name"] = this.tb_URL.Text;
 			this.m_ClientParms["port_number"] = this.tb_Port.Text;
@@ -991,7 +991,7 @@ namespace EmulInstAstm
 				this.lbl_ComErrors.Visible = false;
 				this.gb_SerialData.Text = serial_Connected;
 				// The serial type is set only once the port is open.
-				m_ConnecorType = eConnectorType.Serial;
+				m_ConnectorType = eConnectorType.Serial;
 			});
 		}
 
@@ -1035,7 +1035,7 @@ namespace EmulInstAstm
 
 		}
 		#endregion IClientSerialCallback
-		#region ILis1A1381PlugIn
+		#region IAstm1381Callback
 		/// <summary>
 		/// Runs for each message the link layer finishes sending. The state change happens on the
 		/// UI thread, after the log line is written.
@@ -1098,7 +1098,7 @@ namespace EmulInstAstm
 		{
 			WriteDataToConnector(frameUid_, pb_);
 		}
-		#endregion ILis1A1381PlugIn
+		#endregion IAstm1381Callback
 		#region IClientSocketCallback
 		void IClientSocketCallback.OnSocketError(eTransportError error, string message)
 		{
@@ -1107,7 +1107,7 @@ namespace EmulInstAstm
 				this.lbl_SocketStatus.Text = error.ToString();
 				// Dropping the client makes the next Connect click build a fresh one, and until then
 				// link-layer writes are only logged.
-				m_ConnecorType = eConnectorType.None;
+				m_ConnectorType = eConnectorType.None;
 				m_ClientSocket = null;
 				this.btn_SocketDisconnect.Enabled = false;
 				m_connected = false;
@@ -1138,7 +1138,7 @@ namespace EmulInstAstm
 		{
 			this.InvokeIfRequired(code =>
 			{
-				m_ConnecorType = eConnectorType.None;
+				m_ConnectorType = eConnectorType.None;
 				this.m_ClientSocket = null;
 				lbl_SocketStatus.Text = "Closed";
 				m_connected = false;
@@ -1186,9 +1186,9 @@ namespace EmulInstAstm
 			this.InvokeIfRequired(code => { writeDataToRTB(new byte[] { (byte)val_ }, 1, "T"); });
 
 			// With connector type None the byte is only logged, not sent.
-			if (m_ConnecorType == eConnectorType.Socket)
+			if (m_ConnectorType == eConnectorType.Socket)
 				this.m_ClientSocket.AsyncWrite(guid, new byte[] { (byte)val_ });
-			if (m_ConnecorType == eConnectorType.Serial)
+			if (m_ConnectorType == eConnectorType.Serial)
 				this.m_clientSerial.AsyncWrite(guid, new byte[] { (byte)val_ });
 		}
 
@@ -1196,9 +1196,9 @@ namespace EmulInstAstm
 		{
 			this.InvokeIfRequired(code => { writeDataToRTB(pb_, "T"); });
 
-			if (m_ConnecorType == eConnectorType.Socket)
+			if (m_ConnectorType == eConnectorType.Socket)
 				this.m_ClientSocket.AsyncWrite(guid, pb_);
-			if (m_ConnecorType == eConnectorType.Serial)
+			if (m_ConnectorType == eConnectorType.Serial)
 				this.m_clientSerial.AsyncWrite(guid, pb_);
 		}
 
@@ -1440,7 +1440,7 @@ namespace EmulInstAstm
 		/// test is exact string equality with the end id text and runs before incrementing, so the
 		/// end id itself is still sent.
 		/// </summary>
-		private string GetNexeOrderId()
+		private string GetNextOrderId()
 		{
 			if (String.IsNullOrEmpty(m_LastOrderId))
 			{
@@ -1509,7 +1509,7 @@ namespace EmulInstAstm
 					// An empty id means the range is finished. The flag drops, so nothing more is
 					// sent until the next Start.
 					case eOutState.None:
-						string id = GetNexeOrderId();
+						string id = GetNextOrderId();
 						if (string.IsNullOrWhiteSpace(id))
 						{
 							m_ThreadRun = false;
