@@ -19,41 +19,41 @@ namespace xWidgets
         {
             if (item.GetType()==typeof(GenericComboBoxEx))
             {
-                GenericComboBoxEx ewDisposition = (GenericComboBoxEx)item;
-                ewDisposition.AutoCompleteMode = autoComplete;
+                GenericComboBoxEx cbGeneric = (GenericComboBoxEx)item;
+                cbGeneric.AutoCompleteMode = autoComplete;
                 // Setting the completion source is skipped when completion is off.
                 if (autoComplete != AutoCompleteMode.None)
-                    ewDisposition.AutoCompleteSource = System.Windows.Forms.AutoCompleteSource.ListItems;
-                ewDisposition.DrawMode = System.Windows.Forms.DrawMode.OwnerDrawFixed;
+                    cbGeneric.AutoCompleteSource = System.Windows.Forms.AutoCompleteSource.ListItems;
+                cbGeneric.DrawMode = System.Windows.Forms.DrawMode.OwnerDrawFixed;
                 // The handler is detached while binding so intermediate selection changes during
                 // setup do not update SelectedRow, then attached again.
-                ewDisposition.DisableSelectedIndexChanged();
-                ewDisposition.DisplayMember = opts.DisplayMember;
-                ewDisposition.ValueMember = opts.ValueMember;
-                ewDisposition.DropDownColumns = opts.DropDownColumns;
-                ewDisposition.DropDownColumnsHeaders = opts.DropDownColumnsHeaders;
-                ewDisposition.FacilityId = opts.FacilityId;
-                ewDisposition.FacilityColumn = opts.FacilityCol;
-                ewDisposition.Opts=opts.Opts;
-                ewDisposition.DataSource = opts.Bs;
-                ewDisposition.FormattingEnabled = true;
-                ewDisposition.EnableSelectedIndexChanged();
+                cbGeneric.DisableSelectedIndexChanged();
+                cbGeneric.DisplayMember = opts.DisplayMember;
+                cbGeneric.ValueMember = opts.ValueMember;
+                cbGeneric.DropDownColumns = opts.DropDownColumns;
+                cbGeneric.DropDownColumnsHeaders = opts.DropDownColumnsHeaders;
+                cbGeneric.FacilityId = opts.FacilityId;
+                cbGeneric.FacilityColumn = opts.FacilityCol;
+                cbGeneric.Opts=opts.Opts;
+                cbGeneric.DataSource = opts.Bs;
+                cbGeneric.FormattingEnabled = true;
+                cbGeneric.EnableSelectedIndexChanged();
             }
             else if (item.GetType() == typeof(LocationComboBoxEx))
             {
-                LocationComboBoxEx cbScene = (LocationComboBoxEx)item;
-                cbScene.AutoCompleteMode = AutoCompleteMode.SuggestAppend;
-                cbScene.AutoCompleteSource = System.Windows.Forms.AutoCompleteSource.ListItems;
-                cbScene.DrawMode = System.Windows.Forms.DrawMode.OwnerDrawFixed;
-                cbScene.DisplayMember = opts.DisplayMember;
-                cbScene.ValueMember = opts.ValueMember;
-                cbScene.DropDownColumns = opts.DropDownColumns;
-                cbScene.DropDownColumnsHeaders = opts.DropDownColumnsHeaders;
-                cbScene.FacilityId = opts.FacilityId;
-                cbScene.FacilityColumn = opts.FacilityCol;
-                cbScene.Opts=opts.Opts;
-                cbScene.DataSource = opts.Bs;
-                cbScene.FormattingEnabled = true;
+                LocationComboBoxEx cbLocation = (LocationComboBoxEx)item;
+                cbLocation.AutoCompleteMode = AutoCompleteMode.SuggestAppend;
+                cbLocation.AutoCompleteSource = System.Windows.Forms.AutoCompleteSource.ListItems;
+                cbLocation.DrawMode = System.Windows.Forms.DrawMode.OwnerDrawFixed;
+                cbLocation.DisplayMember = opts.DisplayMember;
+                cbLocation.ValueMember = opts.ValueMember;
+                cbLocation.DropDownColumns = opts.DropDownColumns;
+                cbLocation.DropDownColumnsHeaders = opts.DropDownColumnsHeaders;
+                cbLocation.FacilityId = opts.FacilityId;
+                cbLocation.FacilityColumn = opts.FacilityCol;
+                cbLocation.Opts=opts.Opts;
+                cbLocation.DataSource = opts.Bs;
+                cbLocation.FormattingEnabled = true;
             }
             else if (item.GetType() == typeof(PhysicianComboBoxEx))
             {
