@@ -979,7 +979,7 @@ namespace EmulInstAstm
 			});
 		}
 
-		public void OnSerialConnected(xEngine.Connector.ClientSerial.ClientSerialParams serialParams)
+		public void OnSerialConnected(ClientSerialParams serialParams)
 		{
 			this.connected = true;
 			this.InvokeIfRequired(code =>
@@ -1047,13 +1047,13 @@ namespace EmulInstAstm
 			this.InvokeIfRequired(code => 
 			{ 
 				writeDataToRTB(pb, "S"); 
-				if (m_outputState == InstAstmEmul.eOutState.ResultSent)
+				if (m_outputState == eOutState.ResultSent)
 				{
-					m_outputState = InstAstmEmul.eOutState.None;
+					m_outputState = eOutState.None;
 				}
-				else if (m_outputState == InstAstmEmul.eOutState.QuerySent)
+				else if (m_outputState == eOutState.QuerySent)
 				{
-					m_outputState = InstAstmEmul.eOutState.WaitResponse;
+					m_outputState = eOutState.WaitResponse;
 				}
 			});
 		}
@@ -1379,7 +1379,7 @@ namespace EmulInstAstm
 		{
 			char ch = (char)ch_;
 			int i = Convert.ToInt32(ch);
-			return string.Format("<{0:X}>", (object)i);
+			return string.Format("<{0:X}>", i);
 		}
 
 		/// <summary>
@@ -1402,10 +1402,10 @@ namespace EmulInstAstm
 						return "<FS>";
 					default:
 						ch = (char)(ch + 64);
-						return string.Format("{0}{1}{2}", "<", ch, ">");
+						return "<" + ch + ">";
 				}
 			}
-			return string.Format("{0}", ch);
+			return ch.ToString();
 		}
 		#endregion RTB Output
 
@@ -1544,7 +1544,7 @@ namespace EmulInstAstm
 							if (rb_Raw.Checked)
 							{
 								var func = GetModelFunc(cb_RawHandler.Text);
-								var ret = func.Invoke();
+								func.Invoke();
 							}
 							else
 							{
